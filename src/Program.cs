@@ -1,0 +1,16 @@
+namespace CalmeNix {
+    internal static class UpdaterLocale {
+        /// <summary>
+        /// Fixed at build time; false selects the LanveTia names in every property below.
+        /// </summary>
+        internal static bool IsFixBrand => false;
+        internal static bool IsEnglish => false;
+        internal static string UpdaterTitle { get { return (IsFixBrand ? Text("极客非凡更新器", "GeekFix Updater") : Text("LanveTia 更新器", "LanveTia Updater")); } }
+        internal static string StateDirectoryName { get { return (IsFixBrand ? "GeekFix" : "LanveTia"); } }
+        internal static string TempDirectoryName { get { return (IsFixBrand ? "GeekFixUpdater" : "CalmeNix"); } }
+        /// <summary>
+        /// Chinese text goes first; it is returned whenever IsEnglish is false.
+        /// </summary>
+        internal static string Text(string chineseText, string englishText) => (IsEnglish ? englishText : chineseText);
+    }
+}

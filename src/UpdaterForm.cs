@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace CalmeNix
+{
+    public partial class UpdaterForm : Form
+    {
+    }
+}
