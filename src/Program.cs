@@ -1,4 +1,18 @@
+using System;
+using System.Windows.Forms;
+
 namespace CalmeNix {
+    internal static class Program {
+        /// <summary>
+        /// The first argument is the path of the startup instruction; null when none is given.
+        /// </summary>
+        [STAThread]
+        private static void Main(string[] args) {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new UpdaterForm(args.Length > 0 ? args[0] : null));
+        }
+    }
     internal static class UpdaterLocale {
         /// <summary>
         /// Fixed at build time; false selects the LanveTia names in every property below.

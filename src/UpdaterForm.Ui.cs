@@ -272,7 +272,8 @@ namespace CalmeNix
             this.statusLabel.ForeColor = Color.FromArgb(48, 49, 51);
             this.statusLabel.Location = new Point(150, 6);
             this.statusLabel.Name = "statusLabel";
-            this.statusLabel.Size = new Size(778, 24);
+            // 28 rather than 24 keeps the 12pt bold line visible where a fallback font is taller.
+            this.statusLabel.Size = new Size(778, 28);
             this.statusLabel.TabIndex = 1;
             this.statusLabel.Text = "Preparing update";
 
