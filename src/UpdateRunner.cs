@@ -162,7 +162,6 @@ namespace CalmeNix
             catch (Exception ex)
             {
                 form.AppendLog(string.Format(UpdaterLocale.Text("{0}更新失败：{1}", "The {0} update failed: {1}"), partName, ex.GetBaseException().Message));
-                form.SetStatus(UpdaterLocale.Text("更新失败", "Update failed"));
                 return false;
             }
         }
