@@ -231,7 +231,7 @@ namespace CalmeNix
             this.progressPanel.Size = new Size(952, 100);
             this.progressPanel.TabIndex = 1;
 
-            this.percentLabel.Anchor = (AnchorStyles.Top | AnchorStyles.Right);
+            this.percentLabel.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             this.percentLabel.Font = new Font("Microsoft YaHei UI", 10F, FontStyle.Bold);
             this.percentLabel.ForeColor = Color.FromArgb(32, 91, 176);
             this.percentLabel.Location = new Point(840, 55);
@@ -241,7 +241,7 @@ namespace CalmeNix
             this.percentLabel.Text = "0%";
             this.percentLabel.TextAlign = ContentAlignment.MiddleRight;
 
-            this.bytesProgressBar.Anchor = (AnchorStyles)((AnchorStyles.Top | AnchorStyles.Left) | AnchorStyles.Right);
+            this.bytesProgressBar.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             this.bytesProgressBar.Location = new Point(24, 57);
             this.bytesProgressBar.Margin = new Padding(3, 2, 3, 2);
             this.bytesProgressBar.Name = "bytesProgressBar";
@@ -249,7 +249,7 @@ namespace CalmeNix
             this.bytesProgressBar.Style = ProgressBarStyle.Continuous;
             this.bytesProgressBar.TabIndex = 4;
 
-            this.fileProgressLabel.Anchor = (AnchorStyles)((AnchorStyles.Top | AnchorStyles.Left) | AnchorStyles.Right);
+            this.fileProgressLabel.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             this.fileProgressLabel.Font = new Font("Microsoft YaHei UI", 10F);
             this.fileProgressLabel.ForeColor = Color.FromArgb(48, 49, 51);
             this.fileProgressLabel.Location = new Point(150, 29);
@@ -267,7 +267,7 @@ namespace CalmeNix
             this.progressCaptionLabel.TabIndex = 2;
             this.progressCaptionLabel.Text = "Current task:";
 
-            this.statusLabel.Anchor = (AnchorStyles)((AnchorStyles.Top | AnchorStyles.Left) | AnchorStyles.Right);
+            this.statusLabel.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             this.statusLabel.Font = new Font("Microsoft YaHei UI", 12F, FontStyle.Bold);
             this.statusLabel.ForeColor = Color.FromArgb(48, 49, 51);
             this.statusLabel.Location = new Point(150, 6);
@@ -353,7 +353,7 @@ namespace CalmeNix
             this.footerPanel.Size = new Size(952, 56);
             this.footerPanel.TabIndex = 3;
 
-            this.footerHintLabel.Anchor = (AnchorStyles)((AnchorStyles.Top | AnchorStyles.Bottom) | AnchorStyles.Left);
+            this.footerHintLabel.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left;
             this.footerHintLabel.Font = new Font("Microsoft YaHei UI", 9.5F);
             this.footerHintLabel.ForeColor = Color.FromArgb(96, 98, 102);
             this.footerHintLabel.Location = new Point(4, 11);
@@ -363,7 +363,7 @@ namespace CalmeNix
             this.footerHintLabel.Text = "Please keep this window open until the update is complete.";
             this.footerHintLabel.TextAlign = ContentAlignment.MiddleLeft;
 
-            this.closeButton.Anchor = (AnchorStyles.Top | AnchorStyles.Right);
+            this.closeButton.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             this.closeButton.BackColor = Color.FromArgb(32, 91, 176);
             this.closeButton.Enabled = false;
             this.closeButton.FlatAppearance.BorderSize = 0;
