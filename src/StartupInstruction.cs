@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -59,10 +60,10 @@ namespace CalmeNix
         public string base_url { get; set; }
 
         [JsonProperty("operations")]
-        public System.Collections.Generic.List<ManifestOperationItem> operations { get; set; }
+        public List<ManifestOperationItem> operations { get; set; }
 
         [JsonProperty("files")]
-        public System.Collections.Generic.List<ManifestFileItem> files { get; set; }
+        public List<ManifestFileItem> files { get; set; }
     }
 
     internal sealed class ManifestOperationItem
