@@ -97,10 +97,9 @@ namespace CalmeNix
             bool inList = false;
             bool inCode = false;
             // Dropping '\r' lets CRLF and LF text split the same way.
-            string[] lines = (markdown ?? string.Empty).Replace("\r", "").Split('\n');
-            foreach (var line in lines)
+            string[] lines = markdown.Replace("\r", "").Split('\n');
+            foreach (string text in lines)
             {
-                string text = line ?? string.Empty;
                 string trimmed = text.Trim();
                 // A fence line toggles code mode, and any text after the backticks on that line is
                 // dropped.
